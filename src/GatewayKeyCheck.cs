@@ -52,7 +52,7 @@ public static class GatewayKeyCheck {
     /// </summary>
     public static async Task<GatewayKeyCheckResult> CheckAsync(string key) {
         try {
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "https://gateway.example/v1/chat/completions")) {
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("QUADATEC_GATEWAY") ?? "https://gateway.example") + "/v1/chat/completions")) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
                 request.Content = new StringContent("{\"model\":\"cx/gpt-6.2-sol\",\"stream\":false,\"messages\":[{\"role\":\"user\",\"content\":\"Reply with READY\"}]}",
                     Encoding.UTF8, "application/json");

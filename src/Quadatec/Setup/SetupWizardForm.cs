@@ -1456,7 +1456,7 @@ namespace Quadatec.Setup
                         if (line == "QUADATEC_ENGINE_DONE") break;
                         if (mode == "profile-update" && line.StartsWith("QUADATEC_APP: ", StringComparison.Ordinal))
                         {
-                            string[] offered = line.Substring(13).Split(' ');
+                            string[] offered = line.Substring("QUADATEC_APP: ".Length).Split(' ');
                             Version parsedVersion;
                             bool valid = offered.Length == 3 && Version.TryParse(offered[0], out parsedVersion);
                             WriteJournal("self-update.offer version=" + (valid ? offered[0] : "invalid"));
@@ -1465,7 +1465,7 @@ namespace Quadatec.Setup
                         }
                         if (mode == "profile-update" && line.StartsWith("QUADATEC_OFFER: ", StringComparison.Ordinal))
                         {
-                            string[] versions = line.Substring(15).Split(' ');
+                            string[] versions = line.Substring("QUADATEC_OFFER: ".Length).Split(' ');
                             Version current, offered;
                             bool valid = versions.Length == 2 &&
                                          Version.TryParse(versions[0], out current) && Version.TryParse(versions[1], out offered);
@@ -1479,7 +1479,7 @@ namespace Quadatec.Setup
                         }
                         else if (mode == "profile-update" && line.StartsWith("QUADATEC_RESULT: ", StringComparison.Ordinal))
                         {
-                            string result = line.Substring(16);
+                            string result = line.Substring("QUADATEC_RESULT: ".Length);
                             string status = result.Split(' ')[0];
                             if (Array.IndexOf(new string[] { "running", "unconfigured", "incompatible", "installed", "current", "unchanged" }, status) >= 0)
                                 WriteJournal("profile-update.result status=" + status);
@@ -1691,10 +1691,8 @@ namespace Quadatec.Setup
             string installerPath = Path.Combine(installerDir, "setup-quadatec-" + typeof(SetupWizardForm).Assembly.GetName().Version + ".exe");
             if (!string.Equals(Application.ExecutablePath, installerPath, StringComparison.OrdinalIgnoreCase))
                 File.Copy(Application.ExecutablePath, installerPath, true);
-            // The shell object is created by ProgID with late binding. The true argument makes a
-            // missing ProgID throw instead of returning null.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell", true);
-            dynamic shellInDynamic = Activator.CreateInstance(shellType);
+            // The shell object is created by ProgID with late binding; a missing ProgID throws.
+            dynamic shellInDynamic = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic shortcutInDynamic = shellInDynamic.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Quadatec.lnk"));
             shortcutInDynamic.TargetPath = installerPath; shortcutInDynamic.Description = "Установщик Quadatec"; shortcutInDynamic.Save();
         }

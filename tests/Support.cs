@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Xunit;
 
 // The tests share one HOME (tests/run sets it; Mono reads it once), so they run one at a time.
@@ -47,6 +50,41 @@ namespace Quadatec.Setup.Tests
         {
             return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
+
+        /// <summary>A shown form, as the engine's progress lines need its handle.</summary>
+        public static SetupWizardForm ShownForm()
+        {
+            var form = new SetupWizardForm();
+            form.Show();
+            return form;
+        }
+
+        /// <summary>Runs the engine as StartExecution does and returns the progress history.</summary>
+        public static List<string> RunEngine(SetupWizardForm form, string key, string config, string mode)
+        {
+            Call(form, "RunEngine", key, config, mode);
+            return History(form);
+        }
+
+        /// <summary>The progress history without its times.</summary>
+        public static List<string> History(SetupWizardForm form)
+        {
+            var history = new List<string>();
+            foreach (string item in Field<ListBox>(form, "progressHistory").Items) history.Add(item.Substring("HH:mm:ss  ".Length));
+            return history;
+        }
+
+        public static Dictionary<string, object> Json(string path)
+        {
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+        }
+
+        public static object Setting(Dictionary<string, object> config, params string[] path)
+        {
+            object node = config;
+            foreach (string name in path) node = ((Dictionary<string, object>)node)[name];
+            return node;
+        }
     }
 
     /// <summary>
@@ -63,7 +101,8 @@ namespace Quadatec.Setup.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            process = Process.Start(new ProcessStartInfo("python3", string.Format(arguments, port)) { UseShellExecute = false, RedirectStandardError = true });
+            process = Process.Start(new ProcessStartInfo("python3", string.Format(arguments, port)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             Address = "http://127.0.0.1:" + port;
             for (int attempt = 0; ; attempt++)
@@ -84,6 +123,34 @@ namespace Quadatec.Setup.Tests
             try { process.Kill(); } catch (InvalidOperationException) { }
             process.WaitForExit();
             process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The vendor-download mirror that stubs/vendor/make-mirror makes, served as QUADATEC_MIRROR.
+    /// </summary>
+    public sealed class Mirror : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "quadatec-mirror-" + Guid.NewGuid().ToString("N"));
+        private readonly Server server;
+
+        public Mirror()
+        {
+            Make();
+            server = Server.Folder(Folder);
+            Environment.SetEnvironmentVariable("QUADATEC_MIRROR", server.Address);
+        }
+
+        public void Make()
+        {
+            using (var make = Process.Start(new ProcessStartInfo(Path.Combine(Support.Root, "stubs", "vendor", "make-mirror"), "\"" + Folder + "\"") { UseShellExecute = false }))
+                make.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+            Directory.Delete(Folder, true);
         }
     }
 }

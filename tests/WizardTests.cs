@@ -59,6 +59,29 @@ namespace Quadatec.Setup.Tests
         }
 
         [Fact]
+        public void DetectScreenKeepsTheKeyAndModeChoicesApart()
+        {
+            Support.ResetHome();
+            string exe = Path.Combine(Support.LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            File.WriteAllText(exe, "#!/bin/sh\n");
+            Directory.CreateDirectory(Support.ConfigDir);
+            File.WriteAllText(Path.Combine(Support.ConfigDir, "opencode.jsonc"), "{ \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"sk-old-key-0000\" } } } }");
+            using (var form = new SetupWizardForm())
+            {
+                form.Show();
+                Assert.True(Support.Field<Panel>(form, "screenDetect").Visible);
+                Assert.Equal("sk-old-key-0000", Support.Call(form, "SelectedGatewayKey"));
+
+                Support.Field<RadioButton>(form, "rbNewKey").PerformClick();
+                Support.Field<TextBox>(form, "txtNewKeyUpgrade").Text = "sk-new-key-0001";
+                Assert.True(Support.Field<RadioButton>(form, "rbMergeConfig").Checked);
+                Support.Field<RadioButton>(form, "rbReplaceConfig").PerformClick();
+                Assert.Equal("sk-new-key-0001", Support.Call(form, "SelectedGatewayKey"));
+            }
+        }
+
+        [Fact]
         public void AnalysisListsTheToolsThatPendingSkillsNeed()
         {
             string input = Support.ResetHome();

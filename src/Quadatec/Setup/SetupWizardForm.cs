@@ -322,8 +322,13 @@ namespace Quadatec.Setup
             AddPendingSkillControls(dropZoneUpgrade, 410, 54);
 
             Label lblModeUpgrade = new Label() { Text = "Режим обновления настроек:", Font = new Font("Segoe UI", 9.0F, FontStyle.Bold), Location = new Point(12, 210), AutoSize = true };
-            rbMergeConfig = new RadioButton() { Text = "Объединить со старыми", Checked = true, Location = new Point(15, 234), AutoSize = true };
-            rbReplaceConfig = new RadioButton() { Text = "Заменить новым файлом целиком", Location = new Point(230, 234), AutoSize = true };
+            // The mode choice has its own container: radio buttons that share a parent uncheck each
+            // other, and the key choice above must stay independent of it.
+            Panel modeGroup = new Panel() { Location = new Point(15, 234), Size = new Size(575, 24) };
+            rbMergeConfig = new RadioButton() { Text = "Объединить со старыми", Checked = true, Location = new Point(0, 0), AutoSize = true };
+            rbReplaceConfig = new RadioButton() { Text = "Заменить новым файлом целиком", Location = new Point(215, 0), AutoSize = true };
+            modeGroup.Controls.Add(rbMergeConfig);
+            modeGroup.Controls.Add(rbReplaceConfig);
 
             upgradeOptionsPanel.Controls.Add(lblKeysUpgrade);
             upgradeOptionsPanel.Controls.Add(rbKeepKey);
@@ -332,8 +337,7 @@ namespace Quadatec.Setup
             upgradeOptionsPanel.Controls.Add(lblConfigUpgrade);
             upgradeOptionsPanel.Controls.Add(dropZoneUpgrade);
             upgradeOptionsPanel.Controls.Add(lblModeUpgrade);
-            upgradeOptionsPanel.Controls.Add(rbMergeConfig);
-            upgradeOptionsPanel.Controls.Add(rbReplaceConfig);
+            upgradeOptionsPanel.Controls.Add(modeGroup);
 
             rbUninstall = new RadioButton() { Text = "Удалить OpenCode Desktop", Location = new Point(10, 342), AutoSize = true, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold) };
             Label lblUninstallDesc = new Label() { Text = "Полное удаление приложения с корректным закрытием запущенных процессов.", ForeColor = Color.Gray, Location = new Point(30, 364), AutoSize = true };

@@ -88,19 +88,23 @@ namespace Quadatec.Setup.Tests
     }
 
     /// <summary>
-    /// A Python 3 server on a free port of 127.0.0.1, stopped on Dispose. Arguments take the port as {0}.
+    /// A Python 3 server on 127.0.0.1, on a free port unless one is given, stopped on Dispose. Arguments
+    /// take the port as {0}.
     /// </summary>
     internal sealed class Server : IDisposable
     {
         private readonly Process process;
         public readonly string Address;
 
-        public Server(string arguments)
+        public Server(string arguments, int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
             process = Process.Start(new ProcessStartInfo("python3", string.Format(arguments, port)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -113,9 +117,9 @@ namespace Quadatec.Setup.Tests
         }
 
         /// <summary>Serves a folder, as the mirror and the release channel are served.</summary>
-        public static Server Folder(string dir)
+        public static Server Folder(string dir, int port = 0)
         {
-            return new Server("-m http.server {0} --bind 127.0.0.1 --directory \"" + dir + "\"");
+            return new Server("-m http.server {0} --bind 127.0.0.1 --directory \"" + dir + "\"", port);
         }
 
         public void Dispose()

@@ -124,10 +124,10 @@ namespace Quadatec.Setup
             DetectInstalledEnvironment();
             InitializeSetupWindow();
             ShowScreen(isAlreadyInstalled ? 1 : 2);
-            // A relaunch after a self-update continues the profile update at once, but only when
-            // OpenCode is installed. It comes after InitializeSetupWindow because RunProfileUpdate
-            // needs the controls and the log path.
-            if (autoUpdateOnStart && isAlreadyInstalled) { WriteJournal("self-update.continue profile-update"); RunProfileUpdate(); }
+            // A relaunch after a self-update continues the profile update as soon as the window is
+            // shown, but only when OpenCode is installed. RunProfileUpdate needs the controls, the
+            // log path and, for the Invoke calls in RunEngine, the window handle.
+            if (autoUpdateOnStart && isAlreadyInstalled) Shown += (s, e) => { WriteJournal("self-update.continue profile-update"); RunProfileUpdate(); };
         }
 
         private void InitializeSetupWindow()

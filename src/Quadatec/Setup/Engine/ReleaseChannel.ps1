@@ -1,5 +1,6 @@
-# Quadatec engine: downloads. Save-QuadatecDownload fetches and checks a file, and
-# Get-QuadatecVendorUri points a vendor's official address at the QUADATEC_MIRROR when it is set.
+# Quadatec engine: downloads and the release channel. Save-QuadatecDownload fetches and checks a file,
+# Get-QuadatecVendorUri points a vendor's official address at the QUADATEC_MIRROR when it is set, and
+# Get-QuadatecChannelManifest reads the channel's channel.json.
 
 function Get-QuadatecVendorUri
 {
@@ -44,4 +45,15 @@ function Save-QuadatecDownload
     & $Status "VERIFY $Name"
     if ($total -gt 0 -and (Get-Item -LiteralPath $Path).Length -ne $total) { throw "$Name download is incomplete." }
     if ($Sha256 -and (Get-FileHash -LiteralPath $Path -Algorithm SHA256).Hash -ne $Sha256) { throw "$Name download does not match its SHA-256." }
+}
+
+function Get-QuadatecChannelManifest
+{
+    param([string]$ChannelUri)
+    # {"installer": {"version", "path", "sha256"}, "profile": {"version", "path", "sha256", "installer"}};
+    # each path is relative to the channel, and profile.installer is the lowest installer version it needs.
+    Add-Type -AssemblyName System.Net.Http
+    $client = New-Object System.Net.Http.HttpClient
+    try { $client.GetStringAsync($ChannelUri + 'channel.json').GetAwaiter().GetResult() | ConvertFrom-Json }
+    finally { $client.Dispose() }
 }

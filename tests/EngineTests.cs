@@ -7,7 +7,6 @@ namespace Quadatec.Setup.Tests
     public class EngineTests : IClassFixture<Mirror>
     {
         private const string Key = "sk-engine-test-0001";
-        private static readonly string DesktopExe = Path.Combine(Support.LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
         private static readonly string Config = Path.Combine(Support.ConfigDir, "opencode.jsonc");
         private static readonly string Baseline = Path.Combine(Support.LocalData, "Quadatec", "Profile");
         private static readonly string Tools = Path.Combine(Support.LocalData, "OpenCode", "tools");
@@ -30,7 +29,7 @@ namespace Quadatec.Setup.Tests
                 Assert.Contains("Готово: python", history);
                 Assert.Contains("Настройки сохранены и проверены", history);
             }
-            Assert.True(File.Exists(DesktopExe));
+            Assert.True(File.Exists(Support.DesktopExe));
             Assert.True(File.Exists(Path.Combine(Support.Home, "Desktop", "OpenCode.lnk")));
             var config = Support.Json(Config);
             Assert.Equal(Key, Support.Setting(config, "providers", "quadatec", "settings", "apiKey"));
@@ -45,8 +44,7 @@ namespace Quadatec.Setup.Tests
         public void MergeKeepsTheUsersOwnKeysAndTakesTheReference()
         {
             string input = Support.ResetHome();
-            Directory.CreateDirectory(Path.GetDirectoryName(DesktopExe));
-            File.WriteAllText(DesktopExe, "#!/bin/sh\n");
+            Support.InstallDesktop();
             Directory.CreateDirectory(Support.ConfigDir);
             File.WriteAllText(Config, "// mine\n{\n  \"model\": \"mine/own\", /* the reference's wins */\n  \"theme\": \"dark\",\n" +
                 "  \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"sk-old-key-0000\", \"timeout\": 30, }, }, },\n}\n");
@@ -72,7 +70,7 @@ namespace Quadatec.Setup.Tests
                 Support.RunEngine(form, Key, "", "replace");
             using (var form = Support.ShownForm())
                 Assert.Equal(new[] { "Выполняется: desktop removal", "Готово: desktop removal" }, Support.RunEngine(form, "", "", "remove"));
-            Assert.False(Directory.Exists(Path.GetDirectoryName(DesktopExe)));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(Support.DesktopExe)));
             Assert.False(File.Exists(Path.Combine(Support.Home, "Desktop", "OpenCode.lnk")));
             Assert.True(File.Exists(Config));
             Assert.True(Directory.Exists(Baseline));

@@ -164,9 +164,7 @@ namespace Quadatec.Setup.Tests
         public void RelaunchAfterSelfUpdateContinuesTheProfileUpdate()
         {
             Support.ResetHome();
-            string exe = Path.Combine(Support.LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(exe));
-            File.WriteAllText(exe, "#!/bin/sh\n");
+            Support.InstallDesktop();
             channel.Publish("1.0.0", Newer);
             var messages = Answering(DialogResult.OK, () =>
             {

@@ -25,6 +25,7 @@ namespace Quadatec.Setup.Tests
         public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         public static readonly string LocalData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         public static readonly string ConfigDir = Path.Combine(Home, ".config", "opencode");
+        public static readonly string DesktopExe = Path.Combine(LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
 
         /// <summary>
         /// Removes what the installer, the engine and earlier tests wrote, so a test starts as a new
@@ -35,6 +36,13 @@ namespace Quadatec.Setup.Tests
             foreach (string dir in new[] { ".config", ".local", "Desktop", "Documents", "input" })
                 if (Directory.Exists(Path.Combine(Home, dir))) Directory.Delete(Path.Combine(Home, dir), true);
             return Directory.CreateDirectory(Path.Combine(Home, "input")).FullName;
+        }
+
+        /// <summary>An OpenCode.exe at the per-user install path: the wizard and the engine find OpenCode installed.</summary>
+        public static void InstallDesktop()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(DesktopExe));
+            File.WriteAllText(DesktopExe, "#!/bin/sh\n");
         }
 
         /// <summary>Calls a private method of the form (or a static one, given the type).</summary>

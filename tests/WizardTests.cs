@@ -62,9 +62,7 @@ namespace Quadatec.Setup.Tests
         public void DetectScreenKeepsTheKeyAndModeChoicesApart()
         {
             Support.ResetHome();
-            string exe = Path.Combine(Support.LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(exe));
-            File.WriteAllText(exe, "#!/bin/sh\n");
+            Support.InstallDesktop();
             Directory.CreateDirectory(Support.ConfigDir);
             File.WriteAllText(Path.Combine(Support.ConfigDir, "opencode.jsonc"), "{ \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"sk-old-key-0000\" } } } }");
             using (var form = new SetupWizardForm())

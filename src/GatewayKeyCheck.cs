@@ -13,7 +13,8 @@ using System.Threading.Tasks;
 ///
 /// Sends one minimal, non-streaming chat completion with the candidate key and classifies the
 /// response into three outcomes. The model and the timeout are fixed here; callers can neither
-/// choose nor weaken them, and no key is retained.
+/// choose nor weaken them, and no key is retained. The gateway's base address comes from the
+/// QUADATEC_GATEWAY environment variable, by default https://gateway.example.
 /// </summary>
 public static class GatewayKeyCheck {
     private static readonly HttpClient Client;

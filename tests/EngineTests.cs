@@ -7,8 +7,6 @@ namespace Quadatec.Setup.Tests
     public class EngineTests : IClassFixture<Mirror>
     {
         private const string Key = "sk-engine-test-0001";
-        private static readonly string Config = Path.Combine(Support.ConfigDir, "opencode.jsonc");
-        private static readonly string Baseline = Path.Combine(Support.LocalData, "Quadatec", "Profile");
         private static readonly string Tools = Path.Combine(Support.LocalData, "OpenCode", "tools");
         private readonly Mirror mirror;
 
@@ -31,11 +29,11 @@ namespace Quadatec.Setup.Tests
             }
             Assert.True(File.Exists(Support.DesktopExe));
             Assert.True(File.Exists(Path.Combine(Support.Home, "Desktop", "OpenCode.lnk")));
-            var config = Support.Json(Config);
+            var config = Support.Json(Support.ConfigFile);
             Assert.Equal(Key, Support.Setting(config, "providers", "quadatec", "settings", "apiKey"));
             Assert.Equal("quadatec/cx/gpt-6.2-sol", config["model"]);
-            Assert.Equal("{\"version\": \"1.0.0\"}", File.ReadAllText(Path.Combine(Baseline, "profile.json")).Trim());
-            Assert.True(File.Exists(Path.Combine(Baseline, "opencode.jsonc")));
+            Assert.Equal("{\"version\": \"1.0.0\"}", File.ReadAllText(Path.Combine(Support.Baseline, "profile.json")).Trim());
+            Assert.True(File.Exists(Path.Combine(Support.Baseline, "opencode.jsonc")));
             Assert.True(File.Exists(Path.Combine(Tools, "python", "python.exe")));
             Assert.False(Directory.Exists(Path.Combine(Tools, "pandoc")));
         }
@@ -46,20 +44,20 @@ namespace Quadatec.Setup.Tests
             string input = Support.ResetHome();
             Support.InstallDesktop();
             Directory.CreateDirectory(Support.ConfigDir);
-            File.WriteAllText(Config, "// mine\n{\n  \"model\": \"mine/own\", /* the reference's wins */\n  \"theme\": \"dark\",\n" +
+            File.WriteAllText(Support.ConfigFile, "// mine\n{\n  \"model\": \"mine/own\", /* the reference's wins */\n  \"theme\": \"dark\",\n" +
                 "  \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"sk-old-key-0000\", \"timeout\": 30, }, }, },\n}\n");
             string reference = Path.Combine(input, "reference.jsonc");
             File.WriteAllText(reference, "{ \"model\": \"quadatec/cx/gpt-6.2-sol\", \"share\": \"disabled\", \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"\" } } } }");
             using (var form = Support.ShownForm())
                 Support.RunEngine(form, Key, reference, "merge");
-            var config = Support.Json(Config);
+            var config = Support.Json(Support.ConfigFile);
             Assert.Equal("quadatec/cx/gpt-6.2-sol", config["model"]);
             Assert.Equal("dark", config["theme"]);
             Assert.Equal("disabled", config["share"]);
             Assert.Equal(30, Support.Setting(config, "providers", "quadatec", "settings", "timeout"));
             Assert.Equal(Key, Support.Setting(config, "providers", "quadatec", "settings", "apiKey"));
             // An upgrade of an existing install records no baseline.
-            Assert.False(Directory.Exists(Baseline));
+            Assert.False(Directory.Exists(Support.Baseline));
         }
 
         [Fact]
@@ -72,15 +70,15 @@ namespace Quadatec.Setup.Tests
                 Assert.Equal(new[] { "Выполняется: desktop removal", "Готово: desktop removal" }, Support.RunEngine(form, "", "", "remove"));
             Assert.False(Directory.Exists(Path.GetDirectoryName(Support.DesktopExe)));
             Assert.False(File.Exists(Path.Combine(Support.Home, "Desktop", "OpenCode.lnk")));
-            Assert.True(File.Exists(Config));
-            Assert.True(Directory.Exists(Baseline));
+            Assert.True(File.Exists(Support.ConfigFile));
+            Assert.True(Directory.Exists(Support.Baseline));
 
             Directory.CreateDirectory(Tools);
             using (var form = Support.ShownForm())
                 Support.RunEngine(form, "", "", "purge");
             Assert.False(Directory.Exists(Support.ConfigDir));
             Assert.False(Directory.Exists(Path.Combine(Support.LocalData, "OpenCode")));
-            Assert.False(Directory.Exists(Baseline));
+            Assert.False(Directory.Exists(Support.Baseline));
         }
 
         [Fact]
@@ -97,7 +95,7 @@ namespace Quadatec.Setup.Tests
                     Assert.Contains("Ошибка установки: pandoc", Support.History(form));
                     Assert.Contains("engine.exit code=1", File.ReadAllText(Support.Field<string>(form, "logFilePath")));
                 }
-                Assert.False(File.Exists(Config));
+                Assert.False(File.Exists(Support.ConfigFile));
             }
             finally
             {

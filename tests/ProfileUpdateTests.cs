@@ -59,8 +59,6 @@ namespace Quadatec.Setup.Tests
         private const string Base = "{ \"model\": \"quadatec/cx/gpt-6.2-sol\", \"theme\": \"light\", \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"\" } } } }";
         private const string Newer = "{ \"model\": \"quadatec/cx/gpt-6.3-sol\", \"theme\": \"dark\", \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"\" } } } }";
         private const string Latest = "У вас последняя версия — обновлений нет.";
-        private static readonly string Config = Path.Combine(Support.ConfigDir, "opencode.jsonc");
-        private static readonly string Baseline = Path.Combine(Support.LocalData, "Quadatec", "Profile");
         private readonly Channel channel;
 
         public ProfileUpdateTests(Channel channel)
@@ -107,11 +105,11 @@ namespace Quadatec.Setup.Tests
         private static void InstalledProfile()
         {
             Support.ResetHome();
-            Directory.CreateDirectory(Baseline);
-            File.WriteAllText(Path.Combine(Baseline, "profile.json"), "{\"version\": \"1.0.0\"}");
-            File.WriteAllText(Path.Combine(Baseline, "opencode.jsonc"), Base);
+            Directory.CreateDirectory(Support.Baseline);
+            File.WriteAllText(Path.Combine(Support.Baseline, "profile.json"), "{\"version\": \"1.0.0\"}");
+            File.WriteAllText(Path.Combine(Support.Baseline, "opencode.jsonc"), Base);
             Directory.CreateDirectory(Support.ConfigDir);
-            File.WriteAllText(Config, Base.Replace("quadatec/cx/gpt-6.2-sol", "mine/own-model").Replace("\"apiKey\": \"\"", "\"apiKey\": \"sk-user-key-0001\""));
+            File.WriteAllText(Support.ConfigFile, Base.Replace("quadatec/cx/gpt-6.2-sol", "mine/own-model").Replace("\"apiKey\": \"\"", "\"apiKey\": \"sk-user-key-0001\""));
         }
 
         [Fact]
@@ -140,7 +138,7 @@ namespace Quadatec.Setup.Tests
         public void OfferDeferredChangesNothingAndAppliedMergesThreeWays()
         {
             InstalledProfile();
-            string before = File.ReadAllText(Config);
+            string before = File.ReadAllText(Support.ConfigFile);
             channel.Publish("1.1.0", Newer);
             using (var form = ConfiguredForm())
             {
@@ -149,15 +147,15 @@ namespace Quadatec.Setup.Tests
                 Assert.Equal(Latest, messages[1]);
                 Assert.Contains("profile-update.result status=unchanged", File.ReadAllText(Support.Field<string>(form, "logFilePath")));
             }
-            Assert.Equal(before, File.ReadAllText(Config));
+            Assert.Equal(before, File.ReadAllText(Support.ConfigFile));
 
             using (var form = ConfiguredForm())
                 Assert.StartsWith("Конфигурация приведена к актуальному профилю 1.1.0.", CheckForUpdates(form, DialogResult.Yes)[1]);
-            var config = Support.Json(Config);
+            var config = Support.Json(Support.ConfigFile);
             Assert.Equal("mine/own-model", config["model"]);
             Assert.Equal("dark", config["theme"]);
             Assert.Equal("sk-user-key-0001", Support.Setting(config, "providers", "quadatec", "settings", "apiKey"));
-            Assert.Equal("{\"version\": \"1.1.0\"}", File.ReadAllText(Path.Combine(Baseline, "profile.json")));
+            Assert.Equal("{\"version\": \"1.1.0\"}", File.ReadAllText(Path.Combine(Support.Baseline, "profile.json")));
         }
 
         [Fact]
@@ -192,12 +190,12 @@ namespace Quadatec.Setup.Tests
         public void PackageWithAnotherHashLeavesTheConfigAsItWas()
         {
             InstalledProfile();
-            string before = File.ReadAllText(Config);
+            string before = File.ReadAllText(Support.ConfigFile);
             channel.Publish("1.1.0", Newer, sha256: new string('0', 64));
             using (var form = ConfiguredForm())
                 Assert.Throws<InvalidOperationException>(() => CheckForUpdates(form, DialogResult.Yes));
-            Assert.Equal(before, File.ReadAllText(Config));
-            Assert.Equal("{\"version\": \"1.0.0\"}", File.ReadAllText(Path.Combine(Baseline, "profile.json")));
+            Assert.Equal(before, File.ReadAllText(Support.ConfigFile));
+            Assert.Equal("{\"version\": \"1.0.0\"}", File.ReadAllText(Path.Combine(Support.Baseline, "profile.json")));
         }
     }
 }

@@ -25,6 +25,8 @@ namespace Quadatec.Setup.Tests
         public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         public static readonly string LocalData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         public static readonly string ConfigDir = Path.Combine(Home, ".config", "opencode");
+        public static readonly string ConfigFile = Path.Combine(ConfigDir, "opencode.jsonc");
+        public static readonly string Baseline = Path.Combine(LocalData, "Quadatec", "Profile");
         public static readonly string DesktopExe = Path.Combine(LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
 
         /// <summary>

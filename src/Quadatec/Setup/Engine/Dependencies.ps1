@@ -46,16 +46,9 @@ function Install-QuadatecTool
     try
     {
         # Found on PATH, outside the WindowsApps aliases, or in the per-user tools folder, as IsToolInstalled looks.
-        foreach ($dir in $env:PATH -split [IO.Path]::PathSeparator)
-        {
-            $candidate = if ($dir) { Join-Path $dir $Tool.Exe }
-            if ($candidate -and $candidate -notmatch 'windowsapps' -and (Test-Path -LiteralPath $candidate -PathType Leaf) -and (Get-Item -LiteralPath $candidate).Length -gt 0)
-            {
-                & $Status "OK dependency $name found"
-                return
-            }
-        }
-        if (Test-Path -LiteralPath (Join-Path $folder $Tool.Exe))
+        $onPath = $env:PATH -split [IO.Path]::PathSeparator | Where-Object { $_ } | ForEach-Object { Join-Path $_ $Tool.Exe } |
+            Where-Object { $_ -notmatch 'windowsapps' -and (Test-Path -LiteralPath $_ -PathType Leaf) -and (Get-Item -LiteralPath $_).Length -gt 0 }
+        if ($onPath -or (Test-Path -LiteralPath (Join-Path $folder $Tool.Exe)))
         {
             & $Status "OK dependency $name found"
             return

@@ -16,13 +16,18 @@ function Get-QuadatecPath
     }
 }
 
+function New-QuadatecTable
+{
+    # A JSON object as an ordered table whose keys compare exactly, so configs merge key by key.
+    New-Object Collections.Specialized.OrderedDictionary ([StringComparer]::Ordinal)
+}
+
 function ConvertTo-QuadatecTable
 {
     param($Value)
-    # JSON objects become ordered tables whose keys compare exactly, so configs merge key by key.
     if ($Value -is [Management.Automation.PSCustomObject])
     {
-        $table = New-Object Collections.Specialized.OrderedDictionary ([StringComparer]::Ordinal)
+        $table = New-QuadatecTable
         foreach ($property in $Value.PSObject.Properties) { $table[$property.Name] = ConvertTo-QuadatecTable $property.Value }
         return $table
     }
@@ -65,7 +70,7 @@ function Set-QuadatecApiKey
     $node = $Config
     foreach ($name in 'providers', 'quadatec', 'settings')
     {
-        if ($node[$name] -isnot [Collections.IDictionary]) { $node[$name] = New-Object Collections.Specialized.OrderedDictionary ([StringComparer]::Ordinal) }
+        if ($node[$name] -isnot [Collections.IDictionary]) { $node[$name] = New-QuadatecTable }
         $node = $node[$name]
     }
     $node['apiKey'] = $Key

@@ -7,7 +7,7 @@ function Merge-QuadatecProfile
     param($Base, $User, $New)
     # Where the user's value still equals the base, the new profile's value is taken; else the user's
     # stays. Objects on both sides merge key by key.
-    $result = New-Object Collections.Specialized.OrderedDictionary ([StringComparer]::Ordinal)
+    $result = New-QuadatecTable
     foreach ($name in @($User.Keys) + @($New.Keys | Where-Object { -not $User.Contains($_) }))
     {
         $inUser = $User.Contains($name)

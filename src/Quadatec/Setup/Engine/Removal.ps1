@@ -10,7 +10,7 @@ function Remove-QuadatecDesktop
     {
         $folder = Split-Path -Parent $exe
         $uninstaller = Get-ChildItem -LiteralPath $folder -File | Where-Object { $_.Name -like 'Uninstall*.exe' -or $_.Name -like 'unins*.exe' } | Select-Object -First 1
-        if ($uninstaller) { $null = Start-Process -FilePath $uninstaller.FullName -ArgumentList '/S' -Wait -PassThru -NoNewWindow }
+        if ($uninstaller) { Start-Process -FilePath $uninstaller.FullName -ArgumentList '/S' -Wait -NoNewWindow }
         if (Test-Path -LiteralPath $folder) { Remove-Item -LiteralPath $folder -Recurse -Force }
     }
     & $Status 'OK desktop removal'

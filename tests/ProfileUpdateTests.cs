@@ -31,8 +31,8 @@ namespace Quadatec.Setup.Tests
             server = Server.Folder(Folder, uri.Port);
         }
 
-        /// <summary>Publishes a profile package and a channel.json that offers it.</summary>
-        public void Publish(string version, string config, string needsInstaller = "1.2.33", string sha256 = null)
+        /// <summary>Publishes a profile package and a channel.json that offers it, and an installer whose hash is "00".</summary>
+        public void Publish(string version, string config, string needsInstaller = "1.2.33", string sha256 = null, string installer = "1.2.33")
         {
             string source = Directory.CreateDirectory(Path.Combine(Folder, "profile")).FullName;
             File.WriteAllText(Path.Combine(source, "profile.json"), "{\"version\": \"" + version + "\"}");
@@ -43,7 +43,7 @@ namespace Quadatec.Setup.Tests
             Directory.Delete(source, true);
             using (var sha = SHA256.Create())
                 sha256 = sha256 ?? BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(package))).Replace("-", "");
-            File.WriteAllText(Path.Combine(Folder, "channel.json"), "{\"installer\": {\"version\": \"1.2.33\", \"path\": \"setup-quadatec.exe\", \"sha256\": \"00\"}, " +
+            File.WriteAllText(Path.Combine(Folder, "channel.json"), "{\"installer\": {\"version\": \"" + installer + "\", \"path\": \"setup-quadatec.exe\", \"sha256\": \"00\"}, " +
                 "\"profile\": {\"version\": \"" + version + "\", \"path\": \"profile-" + version + ".zip\", \"sha256\": \"" + sha256 + "\", \"installer\": \"" + needsInstaller + "\"}}");
         }
 
@@ -187,7 +187,7 @@ namespace Quadatec.Setup.Tests
         }
 
         [Fact]
-        public void PackageWithAnotherHashLeavesTheConfigAsItWas()
+        public void DownloadsWithAnotherHashChangeNothing()
         {
             InstalledProfile();
             string before = File.ReadAllText(Support.ConfigFile);
@@ -196,6 +196,16 @@ namespace Quadatec.Setup.Tests
                 Assert.Throws<InvalidOperationException>(() => CheckForUpdates(form, DialogResult.Yes));
             Assert.Equal(before, File.ReadAllText(Support.ConfigFile));
             Assert.Equal("{\"version\": \"1.0.0\"}", File.ReadAllText(Path.Combine(Support.Baseline, "profile.json")));
+
+            // A newer installer is downloaded and checked, and one with another hash is not started.
+            channel.Publish("1.1.0", Newer, installer: "1.2.34");
+            using (var form = ConfiguredForm())
+            {
+                Assert.Equal(new[] { "Не удалось скачать обновление установщика. Проверьте подключение и повторите попытку позже." },
+                    CheckForUpdates(form, DialogResult.Yes));
+                Assert.Contains("self-update.offer version=1.2.34", File.ReadAllText(Support.Field<string>(form, "logFilePath")));
+            }
+            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quadatec", "Installer", "setup-quadatec-v1.2.34.exe")));
         }
     }
 }

@@ -1239,7 +1239,7 @@ namespace Quadatec.Setup
                         if (File.Exists(d3)) File.Delete(d3);
 
                         UpdateProgress(100, purge ? "Полная очистка успешно завершена." : "Удаление успешно завершено.");
-                        File.AppendAllText(logFilePath, "[" + DateTime.Now + "] " + (purge ? "OpenCode и пользовательские данные полностью удалены." : "OpenCode успешно удален с устройства.") + Environment.NewLine);
+                        WriteJournal(purge ? "OpenCode и пользовательские данные полностью удалены." : "OpenCode успешно удален с устройства.");
                     }
                     else
                     {
@@ -1586,9 +1586,9 @@ namespace Quadatec.Setup
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quadatec", "Installer");
             string downloaded = Path.Combine(Path.GetTempPath(), "quadatec-selfupdate-" + Guid.NewGuid().ToString("N") + ".exe");
+            string profilePath = Path.Combine(Path.GetTempPath(), "quadatec-selfupdate-settings-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
-                string profilePath = Path.Combine(Path.GetTempPath(), "quadatec-selfupdate-settings-" + Guid.NewGuid().ToString("N") + ".json");
                 using (var resource = typeof(SetupWizardForm).Assembly.GetManifestResourceStream("Quadatec.ChannelSettings"))
                 using (var reader = new StreamReader(resource)) File.WriteAllText(profilePath, reader.ReadToEnd());
                 string json = File.ReadAllText(profilePath);
@@ -1651,7 +1651,7 @@ namespace Quadatec.Setup
                 // On any failure the user returns to the detect screen.
                 this.Invoke((Action)(() => ShowScreen(1)));
             }
-            finally { try { if (File.Exists(downloaded)) File.Delete(downloaded); } catch { } }
+            finally { try { if (File.Exists(downloaded)) File.Delete(downloaded); if (File.Exists(profilePath)) File.Delete(profilePath); } catch { } }
         }
 
         private void RunProfileUpdate()

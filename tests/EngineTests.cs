@@ -7,7 +7,6 @@ namespace Quadatec.Setup.Tests
     public class EngineTests : IClassFixture<Mirror>
     {
         private const string Key = "sk-engine-test-0001";
-        private static readonly string Tools = Path.Combine(Support.LocalData, "OpenCode", "tools");
         private readonly Mirror mirror;
 
         public EngineTests(Mirror mirror)
@@ -34,8 +33,8 @@ namespace Quadatec.Setup.Tests
             Assert.Equal("quadatec/cx/gpt-6.2-sol", config["model"]);
             Assert.Equal("{\"version\": \"1.0.0\"}", File.ReadAllText(Path.Combine(Support.Baseline, "profile.json")).Trim());
             Assert.True(File.Exists(Path.Combine(Support.Baseline, "opencode.jsonc")));
-            Assert.True(File.Exists(Path.Combine(Tools, "python", "python.exe")));
-            Assert.False(Directory.Exists(Path.Combine(Tools, "pandoc")));
+            Assert.True(File.Exists(Path.Combine(Support.Tools, "python", "python.exe")));
+            Assert.False(Directory.Exists(Path.Combine(Support.Tools, "pandoc")));
         }
 
         [Fact]
@@ -73,7 +72,7 @@ namespace Quadatec.Setup.Tests
             Assert.True(File.Exists(Support.ConfigFile));
             Assert.True(Directory.Exists(Support.Baseline));
 
-            Directory.CreateDirectory(Tools);
+            Directory.CreateDirectory(Support.Tools);
             using (var form = Support.ShownForm())
                 Support.RunEngine(form, "", "", "purge");
             Assert.False(Directory.Exists(Support.ConfigDir));

@@ -205,7 +205,7 @@ namespace Quadatec.Setup.Tests
                     CheckForUpdates(form, DialogResult.Yes));
                 Assert.Contains("self-update.offer version=1.2.34", File.ReadAllText(Support.Field<string>(form, "logFilePath")));
             }
-            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quadatec", "Installer", "setup-quadatec-v1.2.34.exe")));
+            Assert.False(File.Exists(Path.Combine(Support.LocalData, "Quadatec", "Installer", "setup-quadatec-v1.2.34.exe")));
         }
     }
 }

@@ -27,6 +27,7 @@ namespace Quadatec.Setup.Tests
         public static readonly string ConfigDir = Path.Combine(Home, ".config", "opencode");
         public static readonly string ConfigFile = Path.Combine(ConfigDir, "opencode.jsonc");
         public static readonly string Baseline = Path.Combine(LocalData, "Quadatec", "Profile");
+        public static readonly string Tools = Path.Combine(LocalData, "OpenCode", "tools");
         public static readonly string DesktopExe = Path.Combine(LocalData, "Programs", "ai.opencode.desktop", "OpenCode.exe");
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace Quadatec.Setup.Tests
             Support.ResetHome();
             Support.InstallDesktop();
             Directory.CreateDirectory(Support.ConfigDir);
-            File.WriteAllText(Path.Combine(Support.ConfigDir, "opencode.jsonc"), "{ \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"sk-old-key-0000\" } } } }");
+            File.WriteAllText(Support.ConfigFile, "{ \"providers\": { \"quadatec\": { \"settings\": { \"apiKey\": \"sk-old-key-0000\" } } } }");
             using (var form = new SetupWizardForm())
             {
                 form.Show();
@@ -100,7 +100,7 @@ namespace Quadatec.Setup.Tests
                 Assert.IsType<CheckBox>(form.DepContainer.Controls[1].Controls[0]);
 
                 // A portable Python in the per-user tools folder counts as installed.
-                string python = Directory.CreateDirectory(Path.Combine(Support.LocalData, "OpenCode", "tools", "python")).FullName;
+                string python = Directory.CreateDirectory(Path.Combine(Support.Tools, "python")).FullName;
                 File.WriteAllText(Path.Combine(python, "python.exe"), "#!/bin/sh\n");
                 form.PerformLiveAnalysis();
                 Assert.Equal("Python 3 (Portable) — требуется для: docs|Уже установлено в системе", Rows(form)[1]);

@@ -653,9 +653,9 @@ namespace Quadatec.Setup
                     var nameMatch = Regex.Match(content, @"(?m)^name:\s*([^\r\n]+)");
                     if (nameMatch.Success)
                     {
-                        string this_skillName = nameMatch.Groups[1].Value.Trim(new char[] { ' ', '"', '\'' });
-                        if (!string.IsNullOrEmpty(this_skillName))
-                            skillName = this_skillName;
+                        string declaredName = nameMatch.Groups[1].Value.Trim(new char[] { ' ', '"', '\'' });
+                        if (!string.IsNullOrEmpty(declaredName))
+                            skillName = declaredName;
                     }
 
                     // Python is required by any .py entry or by a whole-word mention of python, py
@@ -712,9 +712,9 @@ namespace Quadatec.Setup
             var nameMatch = Regex.Match(content, @"(?m)^name:\s*([^\r\n]+)");
             if (nameMatch.Success)
             {
-                string this_skillName = nameMatch.Groups[1].Value.Trim(new char[] { ' ', '"', '\'' });
-                if (!string.IsNullOrEmpty(this_skillName))
-                    skillName = this_skillName;
+                string declaredName = nameMatch.Groups[1].Value.Trim(new char[] { ' ', '"', '\'' });
+                if (!string.IsNullOrEmpty(declaredName))
+                    skillName = declaredName;
             }
 
             bool hasPythonFiles = Directory.GetFiles(dirPath, "*.py", SearchOption.AllDirectories).Length > 0;
@@ -1231,12 +1231,12 @@ namespace Quadatec.Setup
                         RunEngine("", "", purge ? "purge" : "remove");
 
                         // Clean leftover shortcuts manually
-                        string d1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "OpenCode.lnk");
-                        if (File.Exists(d1)) File.Delete(d1);
-                        string d2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "OpenCode.lnk");
-                        if (File.Exists(d2)) File.Delete(d2);
-                        string d3 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Anomaly Innovations", "OpenCode.lnk");
-                        if (File.Exists(d3)) File.Delete(d3);
+                        string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "OpenCode.lnk");
+                        if (File.Exists(desktopShortcut)) File.Delete(desktopShortcut);
+                        string startMenuShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "OpenCode.lnk");
+                        if (File.Exists(startMenuShortcut)) File.Delete(startMenuShortcut);
+                        string vendorStartMenuShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Anomaly Innovations", "OpenCode.lnk");
+                        if (File.Exists(vendorStartMenuShortcut)) File.Delete(vendorStartMenuShortcut);
 
                         UpdateProgress(100, purge ? "Полная очистка успешно завершена." : "Удаление успешно завершено.");
                         WriteJournal(purge ? "OpenCode и пользовательские данные полностью удалены." : "OpenCode успешно удален с устройства.");
@@ -1696,9 +1696,9 @@ namespace Quadatec.Setup
             if (!string.Equals(Application.ExecutablePath, installerPath, StringComparison.OrdinalIgnoreCase))
                 File.Copy(Application.ExecutablePath, installerPath, true);
             // The shell object is created by ProgID with late binding; a missing ProgID throws.
-            dynamic shellInDynamic = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
-            dynamic shortcutInDynamic = shellInDynamic.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Quadatec.lnk"));
-            shortcutInDynamic.TargetPath = installerPath; shortcutInDynamic.Description = "Установщик Quadatec"; shortcutInDynamic.Save();
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+            dynamic shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Quadatec.lnk"));
+            shortcut.TargetPath = installerPath; shortcut.Description = "Установщик Quadatec"; shortcut.Save();
         }
 
         /// <summary>

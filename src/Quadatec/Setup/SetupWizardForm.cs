@@ -744,7 +744,7 @@ namespace Quadatec.Setup
             // A config path whose file has since disappeared counts as no config.
             bool hasConfig = !string.IsNullOrEmpty(customConfigFile) && File.Exists(customConfigFile);
             int skillCount = validatedSkills.Count;
-            var names = new System.Collections.Generic.List<string>();
+            var names = new List<string>();
             foreach (var s in validatedSkills) { names.Add(s.Name); }
             
             if (hasConfig && skillCount == 0) info = "✓ Конфигурация: " + Path.GetFileName(customConfigFile);
@@ -1586,12 +1586,11 @@ namespace Quadatec.Setup
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quadatec", "Installer");
             string downloaded = Path.Combine(Path.GetTempPath(), "quadatec-selfupdate-" + Guid.NewGuid().ToString("N") + ".exe");
-            string profilePath = Path.Combine(Path.GetTempPath(), "quadatec-selfupdate-settings-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
+                string json;
                 using (var resource = typeof(SetupWizardForm).Assembly.GetManifestResourceStream("Quadatec.ChannelSettings"))
-                using (var reader = new StreamReader(resource)) File.WriteAllText(profilePath, reader.ReadToEnd());
-                string json = File.ReadAllText(profilePath);
+                using (var reader = new StreamReader(resource)) json = reader.ReadToEnd();
                 // The channel base URI is the first "uri" string value in the embedded channel
                 // settings. Without it the update stops with an error.
                 var match = new Regex("\"uri\"\\s*:\\s*\"([^\"]+)\"").Match(json);
@@ -1640,7 +1639,6 @@ namespace Quadatec.Setup
                 // Exit runs on the UI thread. This thread then returns, and the finally removes
                 // the temp download if it is still there.
                 this.Invoke((Action)(() => Application.Exit()));
-                GC.KeepAlive(backup);
             }
             catch (Exception error)
             {
@@ -1651,7 +1649,7 @@ namespace Quadatec.Setup
                 // On any failure the user returns to the detect screen.
                 this.Invoke((Action)(() => ShowScreen(1)));
             }
-            finally { try { if (File.Exists(downloaded)) File.Delete(downloaded); if (File.Exists(profilePath)) File.Delete(profilePath); } catch { } }
+            finally { try { if (File.Exists(downloaded)) File.Delete(downloaded); } catch { } }
         }
 
         private void RunProfileUpdate()
@@ -1830,7 +1828,7 @@ namespace Quadatec.Setup
             foreach (var proc in Process.GetProcesses())
             {
                 // Each Process from GetProcesses is disposed after use.
-                using (Process item = proc)
+                using (proc)
                 {
                 try
                 {
